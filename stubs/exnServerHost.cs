@@ -215,7 +215,7 @@ namespace exnServerHost
                     : dr.RowState == DataRowState.Modified ? StatementType.Update : StatementType.Delete;
                 if (type == StatementType.Insert)
                     AddingWP(dr);
-                RowUpdatingEventArgs e = new RowUpdatingEventArgs(dr, null, type, null);
+                RowUpdatingEventArgs e = new RowUpdatingEventArgs(dr, null, type, new DataTableMapping());
                 string sql = type == StatementType.Insert ? WpInsertStatement(e) : type == StatementType.Update ? WpUpdateStatement(e) : WpDeleteStatement(e);
                 if (sql == "")
                     continue;

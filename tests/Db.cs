@@ -74,9 +74,9 @@ static class Db
         Run(sql, values, cmd => cmd.ExecuteNonQuery());
     }
 
-    public static void ExecIn(string dbName, string sql, params object[] values)
+    public static object ScalarIn(string dbName, string sql, params object[] values)
     {
-        Run(sql, values, cmd => cmd.ExecuteNonQuery(), dbName);
+        return Run(sql, values, cmd => cmd.ExecuteScalar(), dbName);
     }
 
     public static DataTable Query(string sql, params object[] values)
