@@ -69,7 +69,6 @@ public class DatabaseTests
     {
         cxnLibHostServices library = new cxnLibHostServices(Db.Spec(""));
         Assert.Same(library.Datastore, library.Datastore);
-        Assert.Equal(1, library.Datastore.CreateAndLoadDatatable("one", "Select isnull(null, 1)").Rows[0][0]);
 
         Assert.Throws<ApplicationException>(() => new cxnLibHostServices(Db.Spec("", "cxnmissing")).Datastore);
     }

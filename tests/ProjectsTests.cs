@@ -24,7 +24,7 @@ public class ProjectsTests
             Db.Tree((Guid)wp[0], (string)wp[1], (Guid)wp[2], P, (int)wp[3]);
             Db.Exec("Insert Into alcPMWP (WPGID, WPDescr, WPPrice, WPCode) Values (@p0, 'wp', 1, 'code')", wp[0]);
         }
-        ilLIB.AppFlags.EnableWPs = true;
+        new cxnApplicationManagementHostServices(Db.Spec("")).Initialize();
         projects = Opened(Flags);
     }
 
@@ -72,7 +72,6 @@ public class ProjectsTests
     {
         Guid created = Guid.NewGuid();
         DatastoreSpec spec = Db.Spec("");
-        ilLIB.AppFlags.UserGID = Guid.Empty.ToString();
 
         Assert.True(Db.Projects(spec).SetupNewProject(created, "", "O'Neil", "It's", null));
 
@@ -113,7 +112,7 @@ public class ProjectsTests
         Assert.Equal(Sorted(G, W1, W2, W3), Ids(projects.LoadWBS(Guid.NewGuid(), null)));
         Assert.Equal(new[] { W2 }, Ids(projects.LoadWBS(Guid.NewGuid(), new WBSLoadParams { WPId = W2 })));
         Assert.Equal(new[] { Z }, Ids(Opened("").LoadWBS(Guid.NewGuid(), null)));
-        ilLIB.AppFlags.EnableWPs = false;
+        new cxnApplicationManagementHostServices(Db.Spec("NoWPs=1")).Initialize();
         Assert.Equal(new[] { Z }, Ids(projects.LoadWBS(Guid.NewGuid(), null)));
     }
 
