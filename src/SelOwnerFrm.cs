@@ -97,9 +97,9 @@ namespace cxnHost
             tlOwners.ClearNodes();
             tlOwners.KeyFieldName = "Id";
             tlOwners.ParentFieldName = "ParentId";
-            // Root nodes carry Guid.Empty.ToString() as ParentId, so this root value has to stay
-            // Guid.Empty or the project node drops out of the tree.
-            tlOwners.RootValue = Guid.Empty;
+            // Root nodes carry Guid.Empty.ToString() as ParentId, and the root value must be that
+            // same string: a value of another type never equals it.
+            tlOwners.RootValue = Guid.Empty.ToString();
             ilUIUtils.AssignDataSource(tlOwners, Owners);
             tlOwners.ForceInitialize();
             tlOwners.Columns["No"].SortOrder = System.Windows.Forms.SortOrder.Ascending;

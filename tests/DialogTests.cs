@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using cxnHost;
 using DevExpress.XtraTreeList;
+using DevExpress.XtraTreeList.Nodes;
 using HostServices;
 using Xunit;
 
@@ -67,14 +68,18 @@ public class DialogTests
     public void PickingABillSetsItsModuleAndOwner()
     {
         string outline = null;
+        bool projectIsRoot = false;
         Guid picked = Dialogs.Answer(() => projects.SelectProject(Guid.NewGuid()), PickProject, form =>
         {
-            outline = Outline(Dialogs.Find<TreeList>(form, "tlOwners").Nodes);
+            TreeList tree = Dialogs.Find<TreeList>(form, "tlOwners");
+            outline = Outline(tree.Nodes);
+            projectIsRoot = Equals(tree.RootValue, ((TreeListNode)tree.Nodes[0]).GetValue("ParentId"));
             PickOwner(form, "Project", "Υλοποίηση", "Λογαριασμοί", "Bill");
         });
 
         Assert.Equal("Project[Μελέτη[Προυπολογισμός, Προμετρήσεις[Sheet A, Sheet B]], Υλοποίηση[Προυπολογισμός, Επιμετρήσεις[Sheet C], " +
                      "ΠΠΑΕ[ΠΠΑΕ 7], Λοιπές ποσότητες[Other], Λογαριασμοί[Bill[Αναθεωρήσεις[Revision]]], ΑΠ[AP1]]]", outline);
+        Assert.True(projectIsRoot);
         Assert.Equal(P, picked);
         Assert.Equal(new[] { "A1", Bill.ToString(), Bill.ToString() }, new[] { "Module", "MSRMNTOwnerGID", "QntClmnGID" }.Select(f => Db.Flag(spec, f)));
     }
