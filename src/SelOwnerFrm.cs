@@ -4,8 +4,6 @@ using System.Data;
 using System.Windows.Forms;
 
 using ILVSLib;
-using DevExpress.XtraTreeList.Columns;
-using HostServices;
 
 namespace cxnHost
 {
@@ -45,8 +43,8 @@ namespace cxnHost
         }
         void GetRecs(string aProjGID, string mdlhdr, string hdrDescr, string FieldToShow, string ObjType,string TableName, string IdName)
         {
-            string SQl = String.Format("Select LnNo,{0},{4} From dbo.alcFnTreeOfRoot('{1}','{2}','',0,0,'') as T Inner Join alcTMTrees On alcTMTrees.ObjGID = T.ObjGID Inner Join  {3} On alcTMTrees.ObjGID = {3}.{4} ", FieldToShow, SqlText(aProjGID), ObjType, TableName, IdName);
-            DataTable atable = fDatastore.CreateAndLoadDatatable("t", SQl);
+            string SQL = String.Format("Select LnNo,{0},{4} From dbo.alcFnTreeOfRoot('{1}','{2}','',0,0,'') as T Inner Join alcTMTrees On alcTMTrees.ObjGID = T.ObjGID Inner Join  {3} On alcTMTrees.ObjGID = {3}.{4} ", FieldToShow, SqlText(aProjGID), ObjType, TableName, IdName);
+            DataTable atable = fDatastore.CreateAndLoadDatatable("t", SQL);
             // No header is added when the query returns nothing, so empty groups never appear.
             if (atable.Rows.Count == 0) return;
             string tgid = AddNode(Guid.NewGuid().ToString(), mdlhdr,1,"", hdrDescr);
@@ -76,7 +74,7 @@ namespace cxnHost
             for(int k = 0; k < grps.Length; k++){
                 string agid = AddNode(Guid.NewGuid().ToString(), aProjGID, 1, "",  k == 0 ? "Μελέτη" : "Υλοποίηση");
                 // The type is the group code plus "01", for example "A201" for the study group.
-                AddNode(((ProjectsService)fHostServices).ModuleGID(aProjGID, grps[k]), agid, 1, grps[k] + "01", "Προυπολογισμός");
+                AddNode(fHostServices.ModuleGID(aProjGID, grps[k]), agid, 1, grps[k] + "01", "Προυπολογισμός");
                 GetRecs(aProjGID, agid, k == 0 ? "Προμετρήσεις" : "Επιμετρήσεις","WDNDescr", grps[k] + "04", "alcPMWDN", "WDNGID");
                 if (k == 1)
                 {
@@ -147,6 +145,5 @@ namespace cxnHost
         public string Description { get; set; }
         public int No { get; set; }
         public string Type { get; set; }
-        public Owner() { }
     }
 }

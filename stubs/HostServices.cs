@@ -19,9 +19,4 @@ namespace HostServices
     {
         public Guid WPId { get; set; }
     }
-
-    public interface ProjectsService
-    {
-        string ModuleGID(string ProjGID, string mdl);
-    }
 }

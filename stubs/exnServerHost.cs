@@ -70,7 +70,7 @@ namespace exnServerHost
         protected void Ver000To001() { }
     }
 
-    public abstract class exnServerProjectsHostServices : exnServerHostServices, ProjectsService
+    public abstract class exnServerProjectsHostServices : exnServerHostServices
     {
         static readonly string[] TreeStatements =
         {
