@@ -327,16 +327,16 @@ namespace cxnHost
 
             // When the project has no GID for this module yet, one is generated and saved in the
             // extra data, so later calls return the same value.
-            string A2Module = ilLIB.ReadToken(mdl + "ModuleGID", projectXtraData, ";");
+            string moduleGID = ilLIB.ReadToken(mdl + "ModuleGID", projectXtraData, ";");
 
-            if (A2Module == "")
+            if (moduleGID == "")
             {
-                A2Module = Guid.NewGuid().ToString();
-                projectXtraData = ilLIB.WriteToken(mdl + "ModuleGID", projectXtraData, A2Module, ";");
+                moduleGID = Guid.NewGuid().ToString();
+                projectXtraData = ilLIB.WriteToken(mdl + "ModuleGID", projectXtraData, moduleGID, ";");
 
                 Datastore.ExecScript(string.Format(@"Update alcPMProjects Set ProjXtraData = '{0}' Where ProjGID = '{1}'", SqlText(projectXtraData), SqlText(ProjGID)));
             }
-            return A2Module;
+            return moduleGID;
         }
 
         public override void ExportMeasurements(DataTable msrmntsTable)
@@ -355,13 +355,13 @@ namespace cxnHost
 
             DataTable table;
 
-            bool WPProjGIDExits = Datastore.ColumnExists(@"alcPMWP", @"WPProjGID");
+            bool WPProjGIDExists = Datastore.ColumnExists(@"alcPMWP", @"WPProjGID");
 
             if (prms != null)
             {
                 // In single-measurement mode the project filters are always applied, whatever the
                 // column check returned.
-                WPProjGIDExits = true;
+                WPProjGIDExists = true;
 
                 selStr = string.Format(
                 "Select NEWID() as WPGID, cast(MSRMNTDescr as nvarchar(500)) as WPDescr, cast('' as nvarchar(10)) as WPUnit, " +
@@ -371,9 +371,9 @@ namespace cxnHost
                 "Inner Join alcPMMeasurements On (alcPMMeasurements.MSRMNTGID = alcPMMeasurementWPs.MSRMNTGID) {1}" +
                 "Where (alcPMMeasurements.MSRMNTGID = '{2}') {3}",
                 m_MsrmntNoBase,
-                WPProjGIDExits ? string.Format(@"and (alcPMMeasurements.MSRMNTProjGID = '{0}')", ProjGID) : "",
+                WPProjGIDExists ? string.Format(@"and (alcPMMeasurements.MSRMNTProjGID = '{0}')", ProjGID) : "",
                 SqlText(prms),
-                WPProjGIDExits ? string.Format(@" and (alcPMMeasurementWPs.ProjGID = '{0}')", ProjGID) : ""
+                WPProjGIDExists ? string.Format(@" and (alcPMMeasurementWPs.ProjGID = '{0}')", ProjGID) : ""
                 );
             }
             else
@@ -394,7 +394,7 @@ namespace cxnHost
                 string.Format("Inner Join alcTMTrees On (alcTMTrees.ObjGID = T.ObjGID) ", ProjGID)
                 +
                 "Inner Join  alcPMWP On (alcTMTrees.ObjGID = alcPMWP.WPGID) " +
-                (WPProjGIDExits ? string.Format("and (alcPMWP.WPProjGID = '{0}')", ProjGID) : "") +
+                (WPProjGIDExists ? string.Format("and (alcPMWP.WPProjGID = '{0}')", ProjGID) : "") +
                 "UNION ALL " +
                 "Select NEWID(), cast(MSRMNTDescr as nvarchar(500)), cast('' as nvarchar(10)), null, alcPMMeasurementWPs.WPGID, '00MM',0, Value, alcPMMeasurements.MSRMNTGID, alcPMMeasurements.MSRMNTDRNGGID, alcPMMeasurements.MSRMNTMCGID, alcPMMeasurements.MSRMNTOwnerGID, alcPMMeasurements.MSRMNTColor, 0, alcPMMeasurements.MSRMNTType, alcPMMeasurements.MSRMNTLabel, cast('' as nvarchar(20)) as WPId, cast('' as nvarchar(50)) as WPCode " +
                 "From alcPMMeasurementWPs " +
@@ -499,10 +499,10 @@ namespace cxnHost
             if (MSRMNTOwnerGID.Equals(Guid.Empty) || QntClmnGID == "")
                 return;
 
-            string wd = string.Format("Select * From alcTMTrees Where ObjGID = '{0}'",
+            string sql = string.Format("Select * From alcTMTrees Where ObjGID = '{0}'",
                                       MSRMNTOwnerGID.ToString());
 
-            DataTable dt = Datastore.CreateAndLoadDatatable("WDN", wd);
+            DataTable dt = Datastore.CreateAndLoadDatatable("WDN", sql);
 
             // Owners whose tree type has "04" at characters 3 and 4 have no quantity column to
             // keep up to date.
@@ -511,12 +511,12 @@ namespace cxnHost
 
             // Old quantities are deleted before they are recomputed so that a package left with no
             // measurements ends with no row, not a stale value.
-            wd = string.Format("Delete From alcPMQNTS Where (RefGID = '{0}') and (WPGID in ({1}))", QntClmnGID, WPGIDs);
-            Datastore.ExecScript(wd, null, null, txn);
+            sql = string.Format("Delete From alcPMQNTS Where (RefGID = '{0}') and (WPGID in ({1}))", QntClmnGID, WPGIDs);
+            Datastore.ExecScript(sql, null, null, txn);
 
             // The full join adds measurement values and rebar weights for each package, so a
             // package with only one of the two still gets a row; missing sides count as 0.
-            wd = string.Format(
+            sql = string.Format(
                     "Insert Into alcPMQNTS (WPGID,RefGID,Quant) " +
                     "Select IsNull(tbl1.WPGID, tbl2.MREWBSId), '{0}' as RefGID, (IsNull(tbl1.Value1,0) + IsNull(tbl2.Value2,0)) as Value " +
                     "from ( " +
@@ -537,7 +537,7 @@ namespace cxnHost
                     WPGIDs,
                     ProjGID
             );
-            Datastore.ExecScript(wd, null, null, txn);
+            Datastore.ExecScript(sql, null, null, txn);
         }
 
         private string GetAffectedWBSItems(DataTable dt, string idFld)
@@ -681,15 +681,14 @@ namespace cxnHost
             if (ilLIB.AppFlags.UserGID == "")
                 ilLIB.AppFlags.UserGID = Guid.Empty.ToString();
 
-            bool runFromCxn;
-            // The flag is inverted: the variable is true unless RunFromCxn is "1", and then means
-            // stand-alone use with user login and alive checks enabled.
-            runFromCxn = ilLIB.ReadToken("RunFromCxn", dsSpec.ServiceSpecificFlags, ";") != "1";
-            ilLIB.AppFlags.IsStandAlone = runFromCxn;
+            // Stand-alone unless RunFromCxn is "1"; stand-alone use has user login and alive checks
+            // enabled.
+            bool standAlone = ilLIB.ReadToken("RunFromCxn", dsSpec.ServiceSpecificFlags, ";") != "1";
+            ilLIB.AppFlags.IsStandAlone = standAlone;
             ilLIB.AppFlags.DisableNewProject =
             ilLIB.AppFlags.DisableDeleteProject = true;
-            ilLIB.AppFlags.DisableUserLogin = !runFromCxn;
-            ilLIB.AppFlags.DisableUserIsAlive = !runFromCxn;
+            ilLIB.AppFlags.DisableUserLogin = !standAlone;
+            ilLIB.AppFlags.DisableUserIsAlive = !standAlone;
             ilLIB.AppFlags.ShowWPCode =
             ilLIB.AppFlags.ShowWPId =
             ilLIB.AppFlags.DisableUsersEdit =
