@@ -8,12 +8,8 @@ using exnServerHost;
 using HostServices;
 
 using ILStandardLIB;
-using DevExpress.XtraTreeList.Nodes;
-using DevExpress.XtraTreeList.Columns;
 using System.Data.Common;
 using System;
-using System.Collections.Generic;
-using System.Data.SqlClient;
 
 namespace cxnHost
 {
@@ -89,8 +85,8 @@ namespace cxnHost
         bool cxnDBVer001To002()
         {
             DataTable dbStatus = Datastore.CreateAndLoadDatatable("ver", @"Select * From alcDBStatus");
-            // The version is compared as a string with ordinal culture-sensitive rules, so "1.184"
-            // and later values pass only while every version keeps the same "1.nnn" width.
+            // The version is compared as a string with culture-sensitive rules, so "1.184" and
+            // later values pass only while every version keeps the same "1.nnn" width.
             if (String.Compare(dbStatus.Rows[0]["DBVersion"].ToString(), "1.184") < 0)
                 ilLIB.ThrowException(string.Format("ConstrAXION DB version problem ({0})", dbStatus.Rows[0]["DBVersion"].ToString()));
             // The split-drawings flag is disabled once, when the EXN version moves from 1 to 2;
@@ -225,9 +221,7 @@ namespace cxnHost
 
         public override bool SetupNewProject(Guid projGID, string fname, string code, string title, object txn)
         {
-            // Passing the GUID through its string form keeps SetProjGID on the same input format
-            // as the other callers.
-            SetProjGID(new Guid(projGID.ToString()));
+            SetProjGID(projGID);
 
             string A2ModuleGID = Guid.NewGuid().ToString();
 
@@ -353,8 +347,6 @@ namespace cxnHost
         {
             string selStr;
 
-            DataTable table;
-
             bool WPProjGIDExists = Datastore.ColumnExists(@"alcPMWP", @"WPProjGID");
 
             if (prms != null)
@@ -391,7 +383,7 @@ namespace cxnHost
                 "cast(cast(0 as binary) as uniqueidentifier), cast(cast(0 as binary) as uniqueidentifier), cast(cast(0 as binary) as uniqueidentifier), cast(cast(0 as binary) as uniqueidentifier), 0, 0, 0, " +
                 @"'' as MSRMNTLabel, WPId, dbo.alcFnWPCode2Descr(WPCode,1) as WPCode " +
                 string.Format("From dbo.alcFnTreeOfRoot('{0}','{1}33,{1}02,{1}03','',0,0,'') as T  ", ProjGID, SqlText(Module)) +
-                string.Format("Inner Join alcTMTrees On (alcTMTrees.ObjGID = T.ObjGID) ", ProjGID)
+                "Inner Join alcTMTrees On (alcTMTrees.ObjGID = T.ObjGID) "
                 +
                 "Inner Join  alcPMWP On (alcTMTrees.ObjGID = alcPMWP.WPGID) " +
                 (WPProjGIDExists ? string.Format("and (alcPMWP.WPProjGID = '{0}')", ProjGID) : "") +
@@ -404,7 +396,7 @@ namespace cxnHost
                 ") select * from WBSMeasurementsTree";
             }
 
-            table = Datastore.CreateAndLoadDatatable(DataItem.WBSMeasurementsTable.ToString(), selStr, txn);
+            DataTable table = Datastore.CreateAndLoadDatatable(DataItem.WBSMeasurementsTable.ToString(), selStr, txn);
 
             // Only these three columns are editable in the grid.
             ilLIB.SetColumnsToEditable(table, @"MeasurementVisible;Qnt;WPDescr");
@@ -593,10 +585,9 @@ namespace cxnHost
 
         public override DataTable LoadRTInfo(Guid userId, Guid projId, Guid refId, string code)
         {
-            DataTable dt = Datastore.CreateAndLoadDatatable("alcRTInfo",
+            return Datastore.CreateAndLoadDatatable("alcRTInfo",
                 string.Format("Select * From alcRTInfo Where (RTUserGID = {0}) and (RTRefGID = {1}) and (RTCode = '{2}')",
                               GuidToStr(userId), GuidToStr(refId), SqlText(code)));
-            return dt;
         }
 
         protected override void dbUpdateV2_00_01()
