@@ -6,7 +6,7 @@ using HostServices;
 using ILStandardLIB;
 using Xunit;
 
-/// <summary>The projects service's jobs on a project with work packages G (group) > W1, W2 > W3, X (module A2), Z (module 00).</summary>
+/// <summary>The projects service's calls on a project with work packages G (group) > W1, W2 > W3, X (module A2), Z (module 00).</summary>
 public class ProjectsTests
 {
     static readonly Guid P = Guid.NewGuid(), G = Guid.NewGuid(), W1 = Guid.NewGuid(), W2 = Guid.NewGuid(), W3 = Guid.NewGuid(),
